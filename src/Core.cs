@@ -104,13 +104,12 @@ namespace Core
 
         public void UpdateCheck(string UrlVersionCheck, string UpdatedZipFileName)
         {
-            // Dots are stripped and the digits read as one integer, so "1.2.10" becomes 1210 and
-            // "1.3" becomes 13, which then compares as older. Version strings need the same number
-            // of parts and digits for the comparison to hold.
-            int versionin = int.Parse(ApplicationVersion.Replace(".", ""));
+            // Each dot-separated part is compared as its own integer, so "1.2.10" is older than
+            // "1.3" and "1.3" equals "1.3.0".
+            Version versionin = ParseVersion(ApplicationVersion);
             // A failed download returns an empty string, and int.Parse then throws FormatException
             // out of this method, because nothing here catches it.
-            int guncelversion = int.Parse(ReadFromUrl(UrlVersionCheck).Replace(".", ""));
+            Version guncelversion = ParseVersion(ReadFromUrl(UrlVersionCheck));
 
             if (versionin >= guncelversion)
                 MessageboxInformation("Uygulamanız güncel.");
@@ -126,8 +125,8 @@ namespace Core
         {
             try
             {
-                int versionin = int.Parse(ApplicationVersion.Replace(".", ""));
-                int guncelversion = int.Parse(ReadFromUrl(UrlVersionCheck).Replace(".", ""));
+                Version versionin = ParseVersion(ApplicationVersion);
+                Version guncelversion = ParseVersion(ReadFromUrl(UrlVersionCheck));
 
                 // Any parse or network failure lands in the catch and also returns false, so
                 // callers cannot tell "newer version exists" apart from "check failed".
@@ -147,8 +146,8 @@ namespace Core
 
         public void UpdateCheckSecure(string UrlVersionCheckSecure, string UpdatedZipFileName)
         {
-            int versionin = int.Parse(ApplicationVersion.Replace(".", ""));
-            int guncelversion = int.Parse(ReadFromUrlSecure(UrlVersionCheckSecure).Replace(".", ""));
+            Version versionin = ParseVersion(ApplicationVersion);
+            Version guncelversion = ParseVersion(ReadFromUrlSecure(UrlVersionCheckSecure));
 
             if (versionin >= guncelversion)
                 MessageboxInformation("Uygulamanız güncel.");
@@ -164,8 +163,8 @@ namespace Core
         {
             try
             {
-                int versionin = int.Parse(ApplicationVersion.Replace(".", ""));
-                int guncelversion = int.Parse(ReadFromUrlSecure(UrlVersionCheckSecure).Replace(".", ""));
+                Version versionin = ParseVersion(ApplicationVersion);
+                Version guncelversion = ParseVersion(ReadFromUrlSecure(UrlVersionCheckSecure));
 
                 // Errors are swallowed silently here, so a failed check shows nothing to the user.
                 if (versionin >= guncelversion)
@@ -181,6 +180,15 @@ namespace Core
             {
                 return;
             }
+        }
+
+        private static Version ParseVersion(string version)
+        {
+            // Missing parts count as 0; int.Parse throws FormatException for an empty or
+            // non-numeric part.
+            int[] parts = Array.ConvertAll(version.Split('.'), int.Parse);
+            Array.Resize(ref parts, 4);
+            return new Version(parts[0], parts[1], parts[2], parts[3]);
         }
 
         public void UpdateDownloadFromAdress(string UpdatedZipFileName)

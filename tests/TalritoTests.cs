@@ -177,6 +177,8 @@ namespace Core.Tests
                 Assert.True(core.UpdateCheckSilent(server.Url + "v"));
             using (var server = new Server("1.2.4"))
                 Assert.False(core.UpdateCheckSilent(server.Url + "v"));
+            using (var server = new Server("2.0"))
+                Assert.False(core.UpdateCheckSilent(server.Url + "v"));
             Assert.False(core.UpdateCheckSilent(FreeUrl()));
         }
 

@@ -278,9 +278,9 @@ namespace Core
 
         public void ProcessStartArgs(string Filename, string Args)
         {
-            // Standard output is redirected but never read, so a child that writes a lot may block
-            // once the pipe buffer fills. The process is not waited on.
-            new Process
+            // Standard output is redirected and read in the background, so a child that writes a
+            // lot does not block once the pipe buffer fills. The process is not waited on.
+            Process process = new Process
             {
                 StartInfo =
                 {
@@ -290,7 +290,9 @@ namespace Core
                     UseShellExecute = false,
                     CreateNoWindow = true
                 }
-            }.Start();
+            };
+            process.Start();
+            process.BeginOutputReadLine();
         }
 
         public void RegisterDll(string DllFilename)
@@ -299,9 +301,8 @@ namespace Core
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
             startInfo.FileName = "regsvr32.exe";
-            // /s makes regsvr32 run without dialogs. A path containing spaces is passed unquoted
-            // and splits into separate arguments.
-            startInfo.Arguments = DllFilename + " /s";
+            // /s makes regsvr32 run without dialogs. The path is quoted, so spaces stay in it.
+            startInfo.Arguments = "\"" + DllFilename + "\" /s";
             process.StartInfo = startInfo;
             // Does not wait for the process to finish or check its exit code.
             process.Start();

@@ -89,11 +89,11 @@ namespace Core.Tests
             return seen;
         }
 
-        // An executable that writes "started" and its arguments to the file Started.
-        string Script()
+        // An executable that runs the command first, then writes "started" and its arguments to the file Started.
+        string Script(string first = "")
         {
             string path = Path.Combine(dir, "run.sh");
-            File.WriteAllText(path, "#!/bin/sh\necho \"started $*\" > '" + Started + "'\n");
+            File.WriteAllText(path, "#!/bin/sh\n" + first + "\necho \"started $*\" > '" + Started + "'\n");
             Process.Start("chmod", "+x " + path).WaitForExit();
             return path;
         }
@@ -232,6 +232,10 @@ namespace Core.Tests
             File.Delete(Started);
             core.ProcessStart(script);
             Assert.Equal("started", WaitForText(Started));
+            File.Delete(Started);
+            // More output than a pipe holds must not stop the child.
+            core.ProcessStartArgs(Script("seq 200000"), "c");
+            Assert.Equal("started c", WaitForText(Started));
             using (Process sleep = Process.Start("sleep", "30"))
             {
                 Assert.True(core.ProcessFind("sleep"));

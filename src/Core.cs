@@ -399,9 +399,9 @@ namespace Core
 
         public void UnpackArc(string UnpackerBinary, string PackedData)
         {
-            // Arguments are "x -o+" followed by the archive path. The call returns immediately,
-            // before extraction finishes.
-            ProcessStartArgs(UnpackerBinary, "x -o+ " + PackedData);
+            // Arguments are "x -o+" followed by the quoted archive path. The call returns
+            // immediately, before extraction finishes.
+            ProcessStartArgs(UnpackerBinary, "x -o+ \"" + PackedData + "\"");
         }
     }
 }

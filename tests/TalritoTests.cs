@@ -247,12 +247,12 @@ namespace Core.Tests
         [Fact]
         public void RegisterDll_RunsRegsvr32WithThePathAndSilentFlag()
         {
-            string log = Path.Combine(dir, "regsvr32.log"), dll = Path.Combine(dir, "bilesen.dll");
+            string log = Path.Combine(dir, "regsvr32.log"), dll = Path.Combine(dir, "ortak bilesen.dll");
             Environment.SetEnvironmentVariable("REGSVR32_LOG", log);
             try
             {
                 core.RegisterDll(dll);
-                Assert.Equal(dll + " /s", WaitForText(log));
+                Assert.Equal(dll + "\n/s", WaitForText(log));
             }
             finally { Environment.SetEnvironmentVariable("REGSVR32_LOG", null); }
         }
@@ -319,7 +319,7 @@ namespace Core.Tests
         [Fact]
         public void UnpackArc_ExtractsTheArchiveIntoTheCurrentFolder()
         {
-            string archive = Path.Combine(dir, "arsiv.zip"), folder = Path.Combine(dir, "cikti");
+            string archive = Path.Combine(dir, "yeni arsiv.zip"), folder = Path.Combine(dir, "cikti");
             using (var zip = new ZipArchive(File.Create(archive), ZipArchiveMode.Create))
             using (var writer = new StreamWriter(zip.CreateEntry("icerik.txt").Open()))
                 writer.Write("paket");

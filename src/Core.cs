@@ -405,13 +405,3 @@ namespace Core
         }
     }
 }
-
-namespace System.Drawing
-{
-    internal class Image
-    {
-        public Image()
-        {
-        }
-    }
-}

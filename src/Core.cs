@@ -200,9 +200,9 @@ namespace Core
 
         public void MessageboxWarnAsk(string mesaj, string appName)
         {
-            DialogResult num = MessageBox.Show(mesaj, appName, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
+            DialogResult result = MessageBox.Show(mesaj, appName, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
 
-            if (num == DialogResult.Yes)
+            if (result == DialogResult.Yes)
             {
                 // The answer is left in the public field yesno ("Yes" or "No") instead of being
                 // returned.
@@ -217,9 +217,9 @@ namespace Core
         {
             try
             {
-                DialogResult num = MessageBox.Show(mesaj, appName, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
+                DialogResult result = MessageBox.Show(mesaj, appName, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
 
-                if (num == DialogResult.Yes)
+                if (result == DialogResult.Yes)
                     return true;
                 else
                     return false;

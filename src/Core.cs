@@ -260,7 +260,7 @@ namespace Core
 
         public bool ProcessFind(string process)
         {
-            Process[] runningProcesses = System.Diagnostics.Process.GetProcessesByName(process);
+            Process[] runningProcesses = Process.GetProcessesByName(process);
             // GetProcessesByName expects the name without ".exe".
             if (runningProcesses.Length != 0)
                 return true;
@@ -273,7 +273,7 @@ namespace Core
 
         public void ProcessStart(string yol)
         {
-            System.Diagnostics.Process.Start(yol);
+            Process.Start(yol);
         }
 
         public void ProcessStartArgs(string Filename, string Args)
